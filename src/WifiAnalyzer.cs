@@ -19,6 +19,11 @@ namespace LanmeLio.WifiAnalyzer
     // plain data types
     // ========================================================================
 
+    // NetworksCard's filter button i shows the networks whose (int)Band is i - 1.
+    internal enum Band { G24, G5, G6 }
+
+    internal enum WifiState { Ok, NoAdapter, NoService, RadioOff, LocationDenied, Failed }
+
     internal sealed class Bss
     {
         public Bss() { Ssid = string.Empty; Bssid = new byte[6]; Width = 20; Security = "WPA2"; SecurityTone = Tone.Neutral; }
