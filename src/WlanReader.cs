@@ -454,6 +454,7 @@ namespace LanmeLio.WifiAnalyzer
             {
                 WlanApi.Free(cap);
             }
+            if (!a.Known) return null;              // unreadable capabilities: the window's "no adapter info"
             // No PHY type names 6 GHz; Wi-Fi 7 requires it, and hearing a 6 GHz network proves it.
             a.Supports6 = a.MaxGen >= 7 || nets.Any(delegate(Bss n) { return n.Band == Band.G6; });
             return a;

@@ -45,15 +45,21 @@ namespace LanmeLio.WifiAnalyzer.Tests
         public void AdapterAndConnectionFallbacks()
         {
             // A 6 GHz network heard means the adapter receives 6 GHz; without the RSSI and
-            // channel queries the connection takes them from its quality and its network.
-            using (new Scenario("adapter name=\"Old\" phys=5,6,7\n" +
+            // channel queries the connection takes them from its quality and its network;
+            // without the capability query there is no adapter info at all.
+            string text = "adapter name=\"Old\" phys=5,6,7\n" +
                 "connection bssid=02:00:00:00:00:05 ssid=\"Six\" rx=100 tx=100 phy=10 auth=9 cipher=4 security=on quality=70\n" +
                 "bss ssid=\"Six\" bssid=02:00:00:00:00:05 freq=5975 phy=10 rssi=-50\n" +
-                "error WlanQueryInterface:0x10000102 5023\nerror WlanQueryInterface:8 5023\n"))
+                "error WlanQueryInterface:0x10000102 5023\nerror WlanQueryInterface:8 5023\n";
+            using (Scenario scenario = new Scenario(text))
             {
                 Snapshot s = WlanReader.Read(false);
                 Assert.Equal(new object[] { 4, false, true }, new object[] { s.Adapter.MaxGen, s.Adapter.Supports5, s.Adapter.Supports6 });
                 Assert.Equal(new object[] { -65, 5, Band.G6 }, new object[] { s.Connection.Rssi, s.Connection.Channel, s.Connection.Band });
+
+                scenario.Write(text + "error WlanGetInterfaceCapability 5\n");
+                s = WlanReader.Read(false);
+                Assert.Equal(new object[] { WifiState.Ok, null, -65 }, new object[] { s.State, s.Adapter, s.Connection.Rssi });
             }
         }
 
