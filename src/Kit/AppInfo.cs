@@ -28,9 +28,9 @@ namespace LanmeLio.Kit
 
         public static void Init(string productName, string id, string version)
         {
-            AppInfo.productName = productName ?? string.Empty;
-            AppInfo.id = id ?? string.Empty;
-            AppInfo.version = version ?? string.Empty;
+            AppInfo.productName = productName;
+            AppInfo.id = id;
+            AppInfo.version = version;
         }
     }
 }

@@ -50,7 +50,7 @@ namespace LanmeLio.Kit
             column.BackColor = Palette.Window;
             column.Resize += delegate { Relayout(); };
 
-            header = new HeaderBar(T, mark);
+            header = new HeaderBar(T);
             header.Dock = DockStyle.Top;
 
             // Docking goes from the last control added to the first: the header takes the top,
@@ -82,10 +82,8 @@ namespace LanmeLio.Kit
         {
             var b = new FlatButton(T, text, kind);
             b.Glyph = glyph;
-            if (!string.IsNullOrEmpty(tooltip))
-                tips.SetToolTip(b, tooltip);
-            if (click != null)
-                b.Click += delegate { click(); };
+            tips.SetToolTip(b, tooltip);
+            b.Click += delegate { click(); };
             header.AddButton(b);
             return b;
         }
@@ -386,14 +384,12 @@ namespace LanmeLio.Kit
     public sealed class HeaderBar : Control
     {
         private readonly Theme t;
-        private readonly MarkStyle mark;
         private readonly List<FlatButton> buttons = new List<FlatButton>();
         private string subtitle;
 
-        internal HeaderBar(Theme theme, MarkStyle mark)
+        internal HeaderBar(Theme theme)
         {
             t = theme;
-            this.mark = mark;
             SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint
                 | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
             BackColor = Palette.Card;
@@ -493,8 +489,6 @@ namespace LanmeLio.Kit
         private void PaintMark(Graphics g, RectangleF box)
         {
             Ui.Fill(g, Palette.Indigo, box, t.F(10));
-            if (mark != MarkStyle.Wifi)
-                return;
             // Three arcs over a dot, all from one centre near the bottom of the square.
             float cx = box.X + box.Width / 2f;
             float cy = box.Y + box.Height * 0.72f;

@@ -14,12 +14,8 @@ namespace LanmeLio.Kit
         /// <summary>s, or its first max - 1 characters and "…" when it is longer than max.</summary>
         public static string Short(string s, int max)
         {
-            if (s == null)
-                return string.Empty;
             if (s.Length <= max)
                 return s;
-            if (max <= 1)
-                return max == 1 ? "…" : string.Empty;
             int keep = max - 1;
             // Never cut between the two halves of a surrogate pair (an emoji in a name, say).
             if (char.IsHighSurrogate(s[keep - 1]))

@@ -177,7 +177,7 @@ namespace LanmeLio.Kit
             List<Row> rows = Rows(Width);
             // The mark sits on the middle of the title's first line.
             int lineH = Ui.Measure("Ag", T.BodyBold).Height;
-            Font glyphFont = T.HasGlyphFont ? T.Glyph(18) : null;
+            Font glyphFont = T.Glyph(18);
             for (int i = 0; i < rows.Count; i++)
             {
                 Item it = items[i];

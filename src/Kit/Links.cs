@@ -51,10 +51,6 @@ namespace LanmeLio.Kit
         /// <summary>Name, value, name, value… as a query string, each part escaped.</summary>
         public static string P(params string[] pairs)
         {
-            if (pairs == null || pairs.Length == 0)
-                return string.Empty;
-            if (pairs.Length % 2 != 0)
-                throw new ArgumentException("Query values come in name, value pairs.", "pairs");
             var query = new StringBuilder();
             for (int i = 0; i < pairs.Length; i += 2)
             {
@@ -80,11 +76,7 @@ namespace LanmeLio.Kit
         /// <summary>A page of the site by its path (e.g. "/wifi-analyzer"), marked as sent from this app.</summary>
         public static string Page(string path)
         {
-            path = path ?? string.Empty;
-            if (!path.StartsWith("/", StringComparison.Ordinal))
-                path = "/" + path;
-            string sep = path.IndexOf('?') >= 0 ? "&" : "?";
-            return Root + path + sep + P("from", AppInfo.Id);
+            return Root + path + "?" + P("from", AppInfo.Id);
         }
     }
 }

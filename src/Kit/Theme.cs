@@ -25,8 +25,7 @@ namespace LanmeLio.Kit
         /// <param name="scale">The screen's DPI / 96 (1 at 100 %).</param>
         public Theme(float scale)
         {
-            // A bad scale would give zero-sized fonts, which GDI+ rejects.
-            this.scale = scale > 0 && !float.IsInfinity(scale) ? scale : 1f;
+            this.scale = scale;
             Body = Make(14.5f, false);
             BodyBold = Make(14.5f, true);
             Small = Make(12.5f, false);

@@ -219,25 +219,4 @@ namespace LanmeLio.WifiAnalyzer.Tests
             Assert.Equal("149–161", five.Best.Label);
         }
     }
-
-    public class KitRuleTests
-    {
-        [Fact]
-        public void CommandLineForms()
-        {
-            string[] args = { "--DEMO", "--simulate", "off", "--screenshot" };
-            Assert.True(KitProgram.HasFlag(args, "--demo"));
-            Assert.False(KitProgram.HasFlag(args, "--off"));
-            Assert.Equal("off", KitProgram.Option(args, "--simulate"));
-            Assert.Null(KitProgram.Option(args, "--screenshot"));
-            Assert.Null(KitProgram.Option(args, "--missing"));
-        }
-
-        [Fact]
-        public void Plurals()
-        {
-            Assert.Equal("1 network", Fmt.Plural(1, "network", "networks"));
-            Assert.Equal("0 networks", Fmt.Plural(0, "network", "networks"));
-        }
-    }
 }

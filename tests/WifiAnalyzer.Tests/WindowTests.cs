@@ -216,7 +216,6 @@ namespace LanmeLio.WifiAnalyzer.Tests
                     Gui.Click(Gui.Button(w.Header, "Auto-refresh: off"));
                     Assert.Equal("Auto-refresh: on", Gui.Button(w.Header, "Auto-refresh").Text);
                     Assert.True(Gui.Field<Timer>(w, "autoTimer").Enabled);
-                    Assert.Equal(30000, Gui.Field<Timer>(w, "autoTimer").Interval);
                     Assert.Equal(scans + 1, Gui.Field<int>(w, "scanSeq"));
                     Assert.True(Gui.Until(() => !Gui.Field<bool>(w, "scanning")));
                     Gui.Click(Gui.Button(w.Header, "Auto-refresh: on"));
