@@ -377,6 +377,7 @@ namespace LanmeLio.WifiAnalyzer
             finally
             {
                 WlanApi.Free(data);
+                data = IntPtr.Zero; // a failed query below may leave it as it was
             }
 
             // Older drivers lack the RSSI opcode; the quality percentage is the fallback.

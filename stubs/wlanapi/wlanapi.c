@@ -291,8 +291,8 @@ static void fill_signal(item *n, int32_t def)
 
 static void parse_line(scen *sc, char *line)
 {
-    char *k[64], *v[64];
-    int n = split(line, k, v, 64);
+    char *k[4097], *v[4097]; /* "ie" and a whole frame's bytes, one a word */
+    int n = split(line, k, v, 4097);
     if (!n || v[0]) return;
     const char *kw = k[0], *word = n == 2 && !v[1] ? k[1] : "";
     item x = NEW_ITEM, *grown;

@@ -18,14 +18,17 @@ namespace LanmeLio.WifiAnalyzer.Tests
         [Fact]
         public void ReadTurnsTheScanIntoASnapshot()
         {
-            // A network without elements takes its security from the available-network list.
-            using (new Scenario(WindowTests.Lab + "bss ssid=\"Bare\" bssid=0e:00:00:00:00:09 freq=2462 phy=7 rssi=-80 auth=9 cipher=4\n"))
+            // A network without elements takes its security from the available-network list;
+            // an ie line may spell its bytes one word each, however many.
+            using (new Scenario(WindowTests.Lab + "bss ssid=\"Bare\" bssid=0e:00:00:00:00:09 freq=2462 phy=7 rssi=-80 auth=9 cipher=4\n" +
+                "bss ssid=\"Spaced\" bssid=0e:00:00:00:00:0a freq=2412\nie dd 3e" + string.Concat(Enumerable.Repeat(" 00", 62)) + "\n"))
             {
                 Snapshot s = WlanReader.Read(true);
                 Assert.Equal(WifiState.Ok, s.State);
                 Assert.True(s.ScanCompleted);
                 Assert.Equal(new Guid(Guid6), s.InterfaceGuid);
-                Assert.Equal(4, s.Networks.Count);
+                Assert.Equal(5, s.Networks.Count);
+                Assert.False(Named(s, "Spaced").NoElements);
 
                 Bss lab5 = Named(s, "Lab-5G"), lab2 = Named(s, "Lab-2G"), other = Named(s, "Other"), bare = Named(s, "Bare");
                 Assert.Equal(new object[] { Band.G5, 36, 5180, "WPA2", true, true }, new object[] { lab5.Band, lab5.Channel, lab5.FreqMHz, lab5.Security, lab5.IsConnected, lab5.IsOwn });
