@@ -144,7 +144,7 @@ namespace LanmeLio.WifiAnalyzer
 				bool ch14 = nn.Any(n => n.Channel == 14);
 				a.Lo = new double[] { 2400 };
 				// The axis is extended only when channel 14 is in use. Ticks does the same.
-				a.Hi = new double[] { ch14 ? (double)2496 : 2484 };
+				a.Hi = new double[] { ch14 ? 2496 : 2484 };
 			}
 			else if (band == Band.G5)
 			{

@@ -429,7 +429,7 @@ namespace LanmeLio.WifiAnalyzer {
             DateTime now = DateTime.Now;
             // This adds 45 samples 2 s apart, ending at the current time. The first one is stamped
             // 88 s earlier.
-            for (int k = 0; k < 45; k++) {
+            for (int k = 0; k < DemoSignal.Prefill; k++) {
                 history.Add(DemoSignal.At(k));
                 historyTimes.Add(now.AddSeconds(-2 * (44 - k)));
             }

@@ -18,7 +18,7 @@ namespace LanmeLio.WifiAnalyzer
 
         private const int MaxRows = 60;
 
-        private readonly FlatButton[] filters = new FlatButton[4];
+        private readonly FlatButton[] filters = new FlatButton[FilterNames.Length];
         private int filter;
         private List<Bss> all = new List<Bss>();
         private bool adapter5 = true;
